@@ -152,8 +152,8 @@ namespace Relational2
         {
             public static IDisposable MemoizeTo(Relation source, Table target)
             {
-                // Seeds the target with the source's present tuples; later changes arrive only
-                // through the subscription below.
+                // Seeds the target with the source's present tuples; the subscription below may
+                // send them again, and the target drops a tuple it already holds.
                 foreach (var tuple in source.Tuples) { target.Insert(tuple); }
                 return source.Subscribe(change =>
                     {

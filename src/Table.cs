@@ -71,20 +71,21 @@ namespace Relational2
 				}
 			}
 			var table = new Table(desc);
-			table.Insert(tuple);
+			table.Insert(new RTuple(rTuple.Values.Where(x => x.Value != null)));
 			return table;
 		}
 
 		/// <summary>
 		/// A row fits only when it has exactly as many values as the table has columns, each name
-		/// is a column and each value's runtime type is assignable to that column's type.
+		/// is a column and each value is not null and its runtime type is assignable to that
+		/// column's type.
 		/// </summary>
 		bool CanInsert(IEnumerable<KeyValuePair<string, object>> tupleValues)
 		{ 
 			if (tupleValues.Count() != columns.Count()) return false;
 			foreach (var x in tupleValues) {
 				if (!columns.ContainsKey(x.Key)) return false;
-				if (!columns[x.Key].Type.IsAssignableFrom(x.Value.GetType())) return false;
+				if (x.Value == null || !columns[x.Key].Type.IsAssignableFrom(x.Value.GetType())) return false;
 			}
 			return true;
 		}
@@ -92,9 +93,9 @@ namespace Relational2
 		public void Insert(object tuple) 
 		{
 			var rtuple = tuple is RTuple ? (RTuple)tuple : new RTuple(tuple);
-			// Rows that do not fit are dropped without an error or a notification.
-			if (CanInsert(rtuple.Values)) {
-				tuples.Add(rtuple);
+			// Rows that do not fit, or equal a row already held, are dropped without an error or a
+			// notification.
+			if (CanInsert(rtuple.Values) && tuples.Add(rtuple)) {
 				NotifyListeners(RelationChange.AddedChange(new [] { rtuple }));
 			}
 		}
@@ -110,6 +111,8 @@ namespace Relational2
 			// enumerating it would throw.
 			var tuplesToMutate = tuples.Where(condition).Cast<RTuple>().ToList();
 			var tuplesMutated = tuplesToMutate.Select(x => new RTuple(x, assignments)).ToList();
+			// Assignments that would give rows not fitting the schema are dropped, as in Insert.
+			if (!tuplesMutated.All(x => CanInsert(x.Values))) return;
 			tuplesToMutate.ForEach(x => tuples.Remove(x));
 			tuplesMutated.ForEach(x => tuples.Add(x));
 			NotifyListeners(new RelationChange(tuplesMutated, tuplesToMutate));

@@ -36,8 +36,8 @@ namespace Relational2.Implementation
         private Func<TAccumulate, dynamic, TAccumulate> accumulate;
         private string columnName;
         /// <summary>
-        /// The cached one-row result, rebuilt in the constructor and on each source change; Tuples
-        /// returns it without rereading the source.
+        /// The one-row result, rebuilt in the constructor, on each source change and each time
+        /// Tuples is read.
         /// </summary>
         private RTuple value;
 
@@ -62,16 +62,18 @@ namespace Relational2.Implementation
         }
 
         /// <summary>
-        /// On any source change the whole fold is recomputed and reported as removing the old
-        /// result and adding the new one, even when the two are equal.
+        /// On any source change the whole fold is recomputed and reported as removing the result
+        /// this listener last got and adding the new one, even when the two are equal.
         /// </summary>
         public IDisposable Subscribe(RelationChangeListener listener)
         {
+            Recalculate();
+            var old = value;
             return source.Subscribe(change =>
             {
-                var old = value;
                 Recalculate();
                 var newValue = new RelationChange(Enumerable.Repeat(value, 1), Enumerable.Repeat(old, 1));
+                old = value;
                 listener.OnChange(newValue);
             });
         }
@@ -79,6 +81,7 @@ namespace Relational2.Implementation
         public IEnumerable<RTuple> Tuples {
             get
             {
+                Recalculate();
                 yield return value;
             }
         }

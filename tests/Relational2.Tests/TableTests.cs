@@ -64,6 +64,10 @@ namespace Relational2.Tests
 			var constant = Table.Constant(new { id = 7, name = "Cy" });
 			Assert.Equal(expected, constant.Columns);
 			Assert.Equal(Rows.Of(new { id = 7, name = "Cy" }), Rows.Of(constant.Tuples));
+
+			// A null member gets no column, and the row keeps the other members.
+			var partial = Table.Constant(new { id = 7, name = (string)null });
+			Assert.Equal(Rows.Of(new { id = 7 }), Rows.Of(partial.Tuples));
 		}
 
 		[Fact]
@@ -98,6 +102,7 @@ namespace Relational2.Tests
 			table.Insert(new { id = 1, tag = "x", extra = 2 });
 			table.Insert(new { key = 1, tag = "x" });
 			table.Insert(new { id = "1", tag = "x" });
+			table.Insert(new { id = 1, tag = (string)null });
 			Assert.Empty(table.Tuples);
 			Assert.Empty(changes);
 

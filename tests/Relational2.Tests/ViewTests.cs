@@ -140,6 +140,18 @@ namespace Relational2.Tests
 			Assert.Equal(Rows.Of(new { total = 35 }), Rows.Of(changes.Single().ItemsAdded));
 			Assert.Equal(Rows.Of(new { total = 30 }), Rows.Of(changes.Single().ItemsRemoved));
 			Assert.Equal(35, total.FirstCellOrDefault<int>());
+
+			// Each listener gets its own old result, and a read sees changes made with no listener.
+			var second = Rows.Record(total);
+			changes.Clear();
+			table.Insert(new { id = 4, score = 1 });
+			foreach (var listener in new[] { changes, second }) {
+				Assert.Equal(Rows.Of(new { total = 36 }), Rows.Of(listener.Single().ItemsAdded));
+				Assert.Equal(Rows.Of(new { total = 35 }), Rows.Of(listener.Single().ItemsRemoved));
+			}
+			var unwatched = table.Aggregate("count", 0, (count, t) => count + 1);
+			table.Delete(t => ((dynamic)t).id == 4);
+			Assert.Equal(3, unwatched.FirstCell());
 		}
 
 		[Fact]
