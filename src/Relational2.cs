@@ -219,9 +219,9 @@ namespace Relational2
                 {
                     // Copies the values into a new list, so appending the calculated entry leaves
                     // the source tuple's values untouched.
-                    var newValue = new List<KeyValuePair<string, object>>(tuple.Values);
-                    newValue.Add(new KeyValuePair<string, object>(newColumn.Name, calc(tuple)));
-                    yield return new RTuple(newValue);
+                    var newValues = new List<KeyValuePair<string, object>>(tuple.Values);
+                    newValues.Add(new KeyValuePair<string, object>(newColumn.Name, calc(tuple)));
+                    yield return new RTuple(newValues);
                 }
             }
         }

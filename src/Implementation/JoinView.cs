@@ -52,11 +52,11 @@ namespace Relational2.Implementation
 				listener.OnChange(leftChange);
 			});
 			var rightDispose = right.Subscribe(change => {
-				var leftChange = new RelationChange(
+				var rightChange = new RelationChange(
 					Join(left.Tuples, change.ItemsAdded),
 					Join(left.Tuples, change.ItemsRemoved)
 					);
-				listener.OnChange(leftChange);
+				listener.OnChange(rightChange);
 			});
 			return new AnonymousDisposable(() => {
 				leftDispose.Dispose();

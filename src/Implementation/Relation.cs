@@ -72,9 +72,9 @@ namespace Relational2.Implementation
             return source.Subscribe(change =>
             {
                 Recalculate();
-                var newValue = new RelationChange(Enumerable.Repeat(value, 1), Enumerable.Repeat(old, 1));
+                var valueChange = new RelationChange(Enumerable.Repeat(value, 1), Enumerable.Repeat(old, 1));
                 old = value;
-                listener.OnChange(newValue);
+                listener.OnChange(valueChange);
             });
         }
 
